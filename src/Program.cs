@@ -246,8 +246,9 @@ public static class ServerHostFactory
 
     private static IResult ServeSafeStatic(string webRoot, string relPath)
     {
-        var rootFull = Path.GetFullPath(webRoot);
-        // GetFullPath resolves ".." segments before the result is checked against the root prefix.
+        var rootFull = Path.TrimEndingDirectorySeparator(Path.GetFullPath(webRoot)) + Path.DirectorySeparatorChar;
+        // GetFullPath resolves ".." segments before the result is checked against the root and its
+        // separator, so a sibling directory whose name starts with the root's name stays outside.
         var candidate = Path.GetFullPath(Path.Combine(rootFull, relPath));
         if (!candidate.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) || !File.Exists(candidate))
             return Results.NotFound();

@@ -160,6 +160,9 @@ public sealed class ServerJobTests
         var css = await client.GetAsync("/assets/app.css");
         Assert.Equal("text/css", css.Content.Headers.ContentType?.MediaType);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/assets/..%2F..%2Fpki-manifest.json")).StatusCode);
+        // A rooted path into a sibling of the web root whose name starts with the root's name.
+        pki.Write("webx/secret.txt", "secret");
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/assets/{pki.Dir}/webx/secret.txt")).StatusCode);
     }
 
     [Fact]
