@@ -37,7 +37,7 @@ public sealed class TokenBucketRateLimiter
         {
             // A new key starts with a full bucket. The compare-and-swap below retries whenever
             // another request changed this key's state after it was read here.
-            var state = _buckets.GetOrAdd(key, _ => ((double)_capacity, now));
+            var state = _buckets.GetOrAdd(key, _ => (_capacity, now));
             var elapsedSec = (double)(now - state.stamp) / System.Diagnostics.Stopwatch.Frequency;
             // Tokens refill with elapsed time and are capped at capacity. For example, at 15
             // tokens per second an empty bucket holds 3 tokens after 0.2 s.
